@@ -25,25 +25,25 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// Analysis guideline
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Guideline { get; set; }
 
         /// <summary>
         /// Analysis category
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Category { get; set; }
 
         /// <summary>
         /// Code analysis check item ID
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string CheckItemID { get; set; }
 
         /// <summary>
         /// Analysis code rule name
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string CodeRuleName { get; set; }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// Analysis file blocking status (Blocking, DoNotBlock, NeedsInvestigation)
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string FileStatus { get; set; }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// Analysis severity category (Error, Warning, Informational, Pass, Unknown)
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string VBAScanResultCategory { get; set; }
 
         /// <summary>

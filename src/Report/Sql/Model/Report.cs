@@ -36,21 +36,21 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// Name of the machine where the scan was running
         /// </summary>
         [Required]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string MachineName { get; set; }
 
         /// <summary>
         /// Current user name
         /// </summary>
         [Required]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string UserName { get; set; }
 
         /// <summary>
         /// Readiness tool version used for this scan
         /// </summary>
         [Required]
-        [StringLength(length: 50)]
+        [StringLength(maximumLength: 50)]
         public string RTVersion { get; set; }
 
         /// <summary>

@@ -23,19 +23,19 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// <summary>
         /// VBA line where the violation occurs
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Line { get; set; }
 
         /// <summary>
         /// VBA member where the violation occurs
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Member { get; set; }
 
         /// <summary>
         /// VBA module where the violation occurs
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Module { get; set; }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// <summary>
         /// Violation type
         /// </summary>
-        [StringLength(length: 50)]
+        [StringLength(maximumLength: 50)]
         public string Type { get; set; }
     }
 }

@@ -25,95 +25,95 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Model
         /// VBA document file path
         /// </summary>
         [Required]
-        [StringLength(length: 1024)]
+        [StringLength(maximumLength: 1024)]
         public string FilePath { get; set; }
 
         /// <summary>
         /// Current user name
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Username { get; set; }
 
         /// <summary>
         /// Name of machine where this document was collected
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string MachineName { get; set; }
 
         /// <summary>
         /// VBA document readines status after the latest validation
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string FileStatus { get; set; }
 
         /// <summary>
         /// Document file checksum
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string FileChecksum { get; set; }
 
         /// <summary>
         /// VBA document unique identifier
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string UniqueIdentifier { get; set; }
 
         /// <summary>
         /// VBA project hash
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string VbaProjectHash { get; set; }
 
         /// <summary>
         /// Readiness tool version
         /// </summary>
-        [StringLength(length: 50)]
+        [StringLength(maximumLength: 50)]
         public string VersionScanRun { get; set; }
 
         /// <summary>
         /// Office client type (ie - Office Outlook, Office Excel, etc)
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string OfficeCategory { get; set; }
 
         /// <summary>
         /// Vendor specified (Usage) detail point 1
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Label1 { get; set; }
 
         /// <summary>
         /// Vendor specified (Usage) detail point 2
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Label2 { get; set; }
 
         /// <summary>
         /// Vendor specified (Usage) detail point 3
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Label3 { get; set; }
 
         /// <summary>
         /// Vendor specified (Usage) detail point 4
         /// </summary>
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string Label4 { get; set; }
 
         /// <summary>
         /// X86 readiness status with highest severity
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string TopSeverityCategoryX86 { get; set; }
 
         /// <summary>
         /// X64 readiness status with highest severity
         /// </summary>
         [Index]
-        [StringLength(length: 255)]
+        [StringLength(maximumLength: 255)]
         public string TopSeverityCategoryX64 { get; set; }
 
         /// <summary>
