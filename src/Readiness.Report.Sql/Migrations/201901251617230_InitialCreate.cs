@@ -13,17 +13,32 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         ReportId = c.Long(nullable: false),
-                        Bitness = c.Int(),
-                        FriendlyName = c.String(maxLength: 3),
+                        AddinType = c.String(maxLength: 255),
+                        Bitness = c.String(maxLength: 3),
+                        Clsid = c.String(maxLength: 255),
+                        FileId = c.String(maxLength: 255),
+                        FileName = c.String(maxLength: 1024),
+                        FriendlyName = c.String(maxLength: 255),
                         PublisherName = c.String(maxLength: 255),
+                        PublisherType = c.String(maxLength: 255),
                         Version = c.String(maxLength: 255),
-                        OfficeClientType = c.String(maxLength: 255),
-                        IsUsed = c.String(maxLength: 255),
+                        ProgId = c.String(maxLength: 255),
+                        OfficeClientType = c.String(maxLength: 50),
+                        Description = c.String(maxLength: 1024),
+                        MachineName = c.String(maxLength: 255),
+                        CollectionStatus = c.String(maxLength: 255),
+                        IsUsed = c.Boolean(nullable: false),
+                        UsageCollectionEnabledDate = c.String(maxLength: 25),
                         Remarks = c.String(maxLength: 1024),
                         ReadinessStatus_X86 = c.String(maxLength: 255),
                         ReadinessStatus_X64 = c.String(maxLength: 255),
-                        DetailsUrl = c.String(maxLength: 1024),
-                        IsBuiltIn = c.String(nullable: false, maxLength: 255),
+                        DetailsUrl = c.String(maxLength: 255),
+                        IsSupported = c.Boolean(nullable: false),
+                        IsBuiltIn = c.Boolean(nullable: false),
+                        Label1 = c.String(maxLength: 255),
+                        Label2 = c.String(maxLength: 255),
+                        Label3 = c.String(maxLength: 255),
+                        Label4 = c.String(maxLength: 255),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.Reports", t => t.ReportId, cascadeDelete: true)
@@ -39,21 +54,21 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         ReportId = c.Long(nullable: false),
-                        FileStatus = c.String(nullable: false, maxLength: 255),
-                        VbaProjectHash = c.String(nullable: false, maxLength: 1024),
-                        ApplicationModel = c.String(maxLength: 255),
-                        DocumentObjectModel = c.String(maxLength: 255),
-                        ComponentModel = c.String(maxLength: 255),
-                        Protected = c.Boolean(nullable: false),
-                        ExecutionEnvironment = c.String(maxLength: 25),
-                        Name = c.String(maxLength: 1024),
-                        OtherRunmodes = c.String(maxLength: 255),
+                        FilePath = c.String(nullable: false, maxLength: 1024),
+                        Username = c.String(maxLength: 255),
+                        MachineName = c.String(maxLength: 255),
+                        FileStatus = c.String(maxLength: 255),
+                        FileChecksum = c.String(maxLength: 255),
+                        UniqueIdentifier = c.String(maxLength: 255),
+                        VbaProjectHash = c.String(maxLength: 255),
+                        VersionScanRun = c.String(maxLength: 50),
+                        OfficeCategory = c.String(maxLength: 255),
+                        Label1 = c.String(maxLength: 255),
+                        Label2 = c.String(maxLength: 255),
+                        Label3 = c.String(maxLength: 255),
+                        Label4 = c.String(maxLength: 255),
                         TopSeverityCategoryX86 = c.String(maxLength: 255),
                         TopSeverityCategoryX64 = c.String(maxLength: 255),
-                        AssessmentX86 = c.Boolean(nullable: false),
-                        AssessmentX64 = c.Boolean(nullable: false),
-                        AssessmentFileType = c.String(maxLength: 255),
-                        asessment_tool_ver = c.String(maxLength: 255),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.Reports", t => t.ReportId)
@@ -69,14 +84,16 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         DocumentId = c.Long(nullable: false),
-                        Guideline = c.String(nullable: false, maxLength: 1024),
-                        FileStatus = c.String(nullable: false, maxLength: 255),
-                        Blocking = c.Boolean(nullable: false),
-                        Description = c.String(maxLength: 255),
-                        DetailsUrl = c.String(nullable: false, maxLength: 1024),
+                        Guideline = c.String(maxLength: 255),
+                        Category = c.String(maxLength: 255),
+                        CheckItemID = c.String(maxLength: 255),
+                        CodeRuleName = c.String(maxLength: 255),
+                        Description = c.String(),
+                        FileStatus = c.String(maxLength: 255),
+                        Is64BitRule = c.Boolean(nullable: false),
+                        References = c.String(),
                         VBAScanResultCategory = c.String(maxLength: 255),
-                        Validated = c.String(maxLength: 255),
-                        Count = c.Int(nullable: false),
+                        Severity = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.VbaDocuments", t => t.DocumentId)
@@ -91,11 +108,11 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         AnalysisResultId = c.Long(nullable: false),
-                        Severity = c.String(maxLength: 255),
-                        Line = c.Int(nullable: false),
+                        Line = c.String(maxLength: 255),
+                        Member = c.String(maxLength: 255),
                         Module = c.String(maxLength: 255),
-                        Regex = c.String(maxLength: 255),
-                        Text = c.String(maxLength: 1024),
+                        Statement = c.String(),
+                        Type = c.String(maxLength: 50),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.VbaAnalysisResult", t => t.AnalysisResultId)
@@ -107,11 +124,12 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         DocumentId = c.Long(nullable: false),
-                        LineNumber = c.Int(nullable: false),
-                        Module = c.String(nullable: false, maxLength: 255),
-                        Guideline = c.String(nullable: false, maxLength: 1024),
-                        Type = c.String(nullable: false, maxLength: 255),
+                        Guideline = c.String(maxLength: 255),
+                        Module = c.String(maxLength: 255),
+                        LineNumber = c.String(maxLength: 255),
+                        Type = c.String(maxLength: 255),
                         Member = c.String(maxLength: 255),
+                        Statement = c.String(),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.VbaDocuments", t => t.DocumentId)
@@ -124,11 +142,12 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                     {
                         Id = c.Long(nullable: false, identity: true),
                         DocumentId = c.Long(nullable: false),
-                        ModuleName = c.String(nullable: false, maxLength: 255),
-                        Category = c.String(nullable: false, maxLength: 255),
+                        ModuleName = c.String(maxLength: 255),
+                        Category = c.String(maxLength: 255),
                         Line = c.Int(nullable: false),
-                        Details = c.String(maxLength: 1024),
-                        ActionTaken = c.String(maxLength: 1024),
+                        OriginalCode = c.String(),
+                        ProposedCode = c.String(),
+                        ChangeInfo = c.String(maxLength: 1024),
                     })
                 .PrimaryKey(t => t.Id)
                 .ForeignKey("Readiness.VbaDocuments", t => t.DocumentId)
@@ -140,15 +159,12 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql.Migrations
                 c => new
                     {
                         Id = c.Long(nullable: false, identity: true),
-                        ReportVersion = c.Int(nullable: false),
-                        ReportCreationDate = c.DateTime(nullable: false),
-                        FileCreationDate = c.DateTime(),
-                        DeviceName = c.String(nullable: false, maxLength: 255),
-                        DeviceAlias = c.String(nullable: false, maxLength: 255),
-                        FileName = c.String(nullable: false, maxLength: 50),
-                        DownloadClientVersion = c.String(nullable: false, maxLength: 255),
-                        CatalogVersion = c.String(nullable: false, maxLength: 255),
-                        CreatorName = c.String(nullable: false, maxLength: 255),
+                        Status = c.Int(nullable: false),
+                        StartedOn = c.DateTime(nullable: false),
+                        CompletedOn = c.DateTime(),
+                        MachineName = c.String(nullable: false, maxLength: 255),
+                        UserName = c.String(nullable: false, maxLength: 255),
+                        RTVersion = c.String(nullable: false, maxLength: 50),
                     })
                 .PrimaryKey(t => t.Id);
             

@@ -48,6 +48,9 @@ namespace Microsoft.Office.AppCompat.Ready365Client.Report.Sql
                 using (var createOrUpdateContext = new SqlReportDbContext(connection, contextOwnsConnection: true))
                 {
                     createOrUpdateContext.Database.CreateIfNotExists();
+
+                    // Opening the database before it was created left a failed login in the connection pool
+                    SqlConnection.ClearPool(connection);
                 }
             }
 
