@@ -16,7 +16,6 @@ namespace SqlServerStandIn
         Int,
         BigInt,
         Bit,
-        Float,
         DateTime,
         NVarChar,
         VarBinary,
@@ -249,17 +248,16 @@ CREATE TEMP TABLE ""sys.default_constraints"" (name nvarchar, object_id int, par
         /// </summary>
         private static SqlType TypeOf(string declared, List<object[]> rows, int column)
         {
-            switch (declared.ToLowerInvariant())
+            return declared.ToLowerInvariant() switch
             {
-                case "bigint": return SqlType.BigInt;
-                case "int": case "smallint": case "tinyint": return SqlType.Int;
-                case "bit": return SqlType.Bit;
-                case "datetime": case "datetime2": case "date": return SqlType.DateTime;
-                case "float": case "real": return SqlType.Float;
-                case "varbinary": case "binary": case "blob": return SqlType.VarBinary;
-                case "integer": return rows.Any(r => r[column] is long value && (value > int.MaxValue || value < int.MinValue)) ? SqlType.BigInt : SqlType.Int;
-                default: return SqlType.NVarChar;
-            }
+                "bigint" => SqlType.BigInt,
+                "int" => SqlType.Int,
+                "bit" => SqlType.Bit,
+                "datetime" => SqlType.DateTime,
+                "varbinary" or "blob" => SqlType.VarBinary,
+                "integer" => rows.Any(r => r[column] is long value && (value > int.MaxValue || value < int.MinValue)) ? SqlType.BigInt : SqlType.Int,
+                _ => SqlType.NVarChar,
+            };
         }
 
         private static string FilePath(string folder, string database) => Path.Combine(folder, database + ".db");

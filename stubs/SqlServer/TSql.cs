@@ -43,8 +43,7 @@ namespace SqlServerStandIn
 
         private static readonly HashSet<string> TypeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "bigint", "int", "smallint", "tinyint", "bit", "datetime", "datetime2", "date", "float", "real",
-            "decimal", "nvarchar", "varchar", "nchar", "char", "varbinary", "binary", "uniqueidentifier",
+            "bigint", "int", "bit", "datetime", "nvarchar", "varbinary",
         };
 
         public static List<Token> Tokenize(string sql)
@@ -58,15 +57,6 @@ namespace SqlServerStandIn
                 if (char.IsWhiteSpace(c))
                 {
                     i++;
-                }
-                else if (c == '-' && At(sql, i + 1) == '-')
-                {
-                    i = sql.IndexOf('\n', i) is var end && end < 0 ? sql.Length : end;
-                }
-                else if (c == '/' && At(sql, i + 1) == '*')
-                {
-                    i = sql.IndexOf("*/", i + 2, StringComparison.Ordinal) + 2;
-                    i = i < 2 ? sql.Length : i;
                 }
                 else if (c == '[' || c == '"')
                 {
@@ -94,9 +84,9 @@ namespace SqlServerStandIn
 
                     tokens.Add(new Token(TokenKind.Number, sql.Substring(start, i - start)));
                 }
-                else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#')
+                else if (char.IsLetter(c) || c == '_' || c == '@')
                 {
-                    for (i++; i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || sql[i] == '$' || sql[i] == '#'); i++)
+                    for (i++; i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@'); i++)
                     {
                     }
 
@@ -286,11 +276,9 @@ namespace SqlServerStandIn
                 {
                     replacement = $"(SELECT database_id FROM \"sys.databases\" WHERE name = {arguments})";
                 }
-                else if (tokens[i].Is("object_id") && tokens[i + 2].Kind == TokenKind.String)
+                else if (tokens[i].Is("object_id"))
                 {
-                    var name = tokens[i + 2].Text.Replace("[", "").Replace("]", "");
-                    name = name.Contains('.') ? name : "dbo." + name;
-                    replacement = $"(SELECT rowid FROM main.sqlite_master WHERE type = 'table' AND name = {new Token(TokenKind.String, name)} COLLATE NOCASE)";
+                    replacement = $"(SELECT rowid FROM main.sqlite_master WHERE type = 'table' AND name = {arguments} COLLATE NOCASE)";
                 }
                 else if (tokens[i].Is("col_name"))
                 {
@@ -320,7 +308,7 @@ namespace SqlServerStandIn
                 var start = tokens.FindLastIndex(identity, t => t.Is(",") || t.Is("("));
                 var notNull = tokens.FindIndex(start, identity - start, t => t.Is("NOT"));
                 var (table, column) = (tokens[2].Text, tokens[start + 1].Text);
-                tokens.RemoveRange(identity, (tokens[identity + 1].Is("(") ? CloseOf(tokens, identity + 1) : identity) - identity + 1);
+                tokens.RemoveAt(identity);
                 tokens.RemoveRange(notNull < 0 ? 0 : notNull, notNull < 0 ? 0 : 2);
                 return Render(tokens) + $"; CREATE TRIGGER \"{table}.{column}.identity\" AFTER INSERT ON \"{table}\" FOR EACH ROW WHEN NEW.\"{column}\" IS NULL"
                     + $" BEGIN UPDATE \"{table}\" SET \"{column}\" = NEW.rowid WHERE rowid = NEW.rowid; END";
@@ -329,7 +317,6 @@ namespace SqlServerStandIn
             if (tokens[0].Is("CREATE") && tokens.FindIndex(t => t.Is("INDEX")) is var index && index > 0)
             {
                 tokens[index + 1] = new Token(TokenKind.Name, tokens[tokens.FindIndex(t => t.Is("ON")) + 1].Text + "." + tokens[index + 1].Text);
-                tokens.RemoveAll(t => t.Is("CLUSTERED") || t.Is("NONCLUSTERED"));
             }
 
             if (tokens[0].Is("ALTER") && tokens.FindIndex(t => t.Is("FOREIGN")) is var foreignKey && foreignKey > 0)

@@ -86,6 +86,7 @@ namespace SqlServerStandIn
         {
             _folder = folder;
             _client = client;
+            _client.NoDelay = true;
             _stream = client.GetStream();
         }
 

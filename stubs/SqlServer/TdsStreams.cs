@@ -44,7 +44,6 @@ namespace SqlServerStandIn
             {
                 case 0x26: // INTN
                 case 0x68: // BITN
-                case 0x6D: // FLTN
                 case 0x6F: // DATETIMN
                     Byte();
                     var value = Take(Byte());
@@ -56,11 +55,8 @@ namespace SqlServerStandIn
                     return type switch
                     {
                         0x68 => value[0] != 0,
-                        0x6D => value.Length == 8 ? BitConverter.ToDouble(value) : BitConverter.ToSingle(value),
-                        0x6F => value.Length == 8
-                            ? SqlEpoch.AddDays(BitConverter.ToInt32(value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(value, 4) * 10 / 3.0))
-                            : SqlEpoch.AddDays(BitConverter.ToUInt16(value)).AddMinutes(BitConverter.ToUInt16(value, 2)),
-                        _ => value.Length switch { 1 => value[0], 2 => BitConverter.ToInt16(value), 4 => BitConverter.ToInt32(value), _ => (object)BitConverter.ToInt64(value) },
+                        0x6F => SqlEpoch.AddDays(BitConverter.ToInt32(value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(value, 4) * 10 / 3.0)),
+                        _ => value.Length == 4 ? BitConverter.ToInt32(value) : BitConverter.ToInt64(value),
                     };
                 case 0x2A: // DATETIME2N: time in units of 10^-scale seconds, then days since 0001-01-01
                     var scale = Byte();
@@ -78,16 +74,10 @@ namespace SqlServerStandIn
 
                     return DateTime.MinValue.AddDays(time[^3] | (time[^2] << 8) | (time[^1] << 16)).AddTicks(units * (long)Math.Pow(10, 7 - scale));
                 case 0xE7: // NVARCHAR
-                case 0xA7: // BIGVARCHAR
-                case 0xA5: // BIGVARBINARY
                     var maximumLength = UShort();
-                    if (type != 0xA5)
-                    {
-                        Take(5);
-                    }
-
+                    Take(5);
                     var bytes = maximumLength == 0xFFFF ? PartiallyLengthPrefixed() : VariableBytes();
-                    return bytes == null || type == 0xA5 ? bytes : (type == 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(bytes);
+                    return bytes == null ? null : Encoding.Unicode.GetString(bytes);
                 default:
                     throw new SqlStandInException(50000, $"The SQL Server stand-in does not take parameters of TDS type 0x{type:X2}");
             }
@@ -192,7 +182,6 @@ namespace SqlServerStandIn
                     case SqlType.Int: Bytes(0x26, 4); break;
                     case SqlType.BigInt: Bytes(0x26, 8); break;
                     case SqlType.Bit: Bytes(0x68, 1); break;
-                    case SqlType.Float: Bytes(0x6D, 8); break;
                     case SqlType.DateTime: Bytes(0x6F, 8); break;
                     case SqlType.NVarChar: Bytes(0xE7, 0xFF, 0xFF); Bytes(Collation); break;
                     default: Bytes(0xA5, 0xFF, 0xFF); break;
@@ -236,7 +225,6 @@ namespace SqlServerStandIn
                 SqlType.Int => BitConverter.GetBytes(Convert.ToInt32(value)),
                 SqlType.BigInt => BitConverter.GetBytes(Convert.ToInt64(value)),
                 SqlType.Bit => new[] { Convert.ToInt64(value) != 0 ? (byte)1 : (byte)0 },
-                SqlType.Float => BitConverter.GetBytes(Convert.ToDouble(value)),
                 _ => DateTimeBytes((DateTime)value),
             };
             Byte((byte)data.Length);
