@@ -111,8 +111,7 @@ CREATE TEMP TABLE ""sys.default_constraints"" (name nvarchar, object_id int, par
             }
             else if (first == "IF")
             {
-                var body = tokens.FindIndex(2, t => t.Kind == TokenKind.Word && (t.Is("EXEC") || t.Is("EXECUTE") || t.Is("CREATE") || t.Is("ALTER")
-                    || t.Is("INSERT") || t.Is("UPDATE") || t.Is("DELETE") || t.Is("DROP") || t.Is("SELECT")));
+                var body = tokens.FindIndex(2, t => t.Kind == TokenKind.Word && TSql.StatementKeywords.Contains(t.Text));
                 var otherwise = tokens.FindIndex(body, t => t.Is("ELSE"));
                 var condition = new List<Token> { new Token(TokenKind.Word, "SELECT CASE WHEN") };
                 condition.AddRange(tokens.GetRange(1, body - 1));

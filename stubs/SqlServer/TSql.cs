@@ -36,7 +36,7 @@ namespace SqlServerStandIn
 
     internal static class TSql
     {
-        private static readonly HashSet<string> StatementKeywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        public static readonly HashSet<string> StatementKeywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "IF", "EXEC", "EXECUTE",
         };

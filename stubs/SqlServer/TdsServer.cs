@@ -103,13 +103,24 @@ namespace SqlServerStandIn
                         reply.EnvChange(18, Array.Empty<byte>(), Array.Empty<byte>());
                     }
 
-                    if (!Answer(type, new TdsReader(payload), reply))
+                    bool keepOpen;
+                    try
                     {
-                        Send(reply);
-                        return;
+                        keepOpen = Answer(type, new TdsReader(payload), reply);
+                    }
+                    catch (Exception error) when (error is not IOException)
+                    {
+                        reply = new TdsWriter();
+                        reply.Error(50000, error.Message);
+                        reply.Done(0xFD, DoneError, 0, 0);
+                        keepOpen = true;
                     }
 
                     Send(reply);
+                    if (!keepOpen)
+                    {
+                        return;
+                    }
                 }
             }
             catch (IOException)
