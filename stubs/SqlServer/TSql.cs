@@ -340,7 +340,7 @@ namespace SqlServerStandIn
         /// <summary>
         /// Index of the parenthesis that closes the one at the given index
         /// </summary>
-        public static int CloseOf(List<Token> tokens, int open)
+        private static int CloseOf(List<Token> tokens, int open)
         {
             var depth = 0;
             for (var i = open; i < tokens.Count; i++)

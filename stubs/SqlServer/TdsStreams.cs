@@ -12,8 +12,6 @@ namespace SqlServerStandIn
     /// </summary>
     internal sealed class TdsReader
     {
-        private static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
-
         private readonly byte[] _data;
         private int _position;
 
@@ -55,7 +53,7 @@ namespace SqlServerStandIn
                     return type switch
                     {
                         0x68 => value[0] != 0,
-                        0x6F => SqlEpoch.AddDays(BitConverter.ToInt32(value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(value, 4) * 10 / 3.0)),
+                        0x6F => TdsWriter.SqlEpoch.AddDays(BitConverter.ToInt32(value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(value, 4) * 10 / 3.0)),
                         _ => value.Length == 4 ? BitConverter.ToInt32(value) : BitConverter.ToInt64(value),
                     };
                 case 0x2A: // DATETIME2N: time in units of 10^-scale seconds, then days since 0001-01-01
@@ -118,7 +116,7 @@ namespace SqlServerStandIn
     /// </summary>
     internal sealed class TdsWriter
     {
-        private static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
+        public static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
         public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly MemoryStream _buffer = new MemoryStream();
